@@ -1,0 +1,6 @@
+namespace CymeVex.PlugIns.Episerver.Interfaces;
+
+public interface ICymeVexCommerceSettings : ICymeVexSettings
+{
+    bool PreventCommerceEditorIntegration { get; }
+}

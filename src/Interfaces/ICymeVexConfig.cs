@@ -1,0 +1,7 @@
+namespace CymeVex.PlugIns.Episerver.Interfaces;
+
+public interface ICymeVexConfig
+{
+    ICymeVexSettings Settings { get; }
+    Guid SiteId { get; }
+}
