@@ -221,7 +221,7 @@ public class CymeVexSynchronizer : ICymeVexSynchronizer
             if (_cymevexSettings.UseOauth)
             {
                 //current flow with api server and export widget
-                itemMetadata = await _cymevexHttpClient.GetItem(relativeUrl);
+                itemMetadata = await _cymevexHttpClient.GetItem(relativeUrl, null);
             }
             else
             {

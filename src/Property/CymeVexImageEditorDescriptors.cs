@@ -124,7 +124,7 @@ namespace CymeVex.PlugIns.Episerver.Property
     /// </summary>
     [EditorDescriptorRegistration(TargetType = typeof(XhtmlString), UIHint = "cymevexxhtmlstring", EditorDescriptorBehavior = EditorDescriptorBehavior.PlaceLast)]
     [EditorDescriptorRegistration(TargetType = typeof(XhtmlString), EditorDescriptorBehavior = EditorDescriptorBehavior.PlaceLast)]
-    public class CymevexXhtmlStringEditorDescriptor : XhtmlStringEditorDescriptor
+    public class CymevexXhtmlStringEditorDescriptor : EPiServer.Cms.TinyMce.Core.XhtmlStringEditorDescriptor
     {
         private readonly ServiceAccessor<TinyMceConfiguration> _config;
 

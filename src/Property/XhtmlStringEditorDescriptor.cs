@@ -4,7 +4,6 @@ using EPiServer.ServiceLocation;
 using EPiServer.Shell.ObjectEditing;
 using EPiServer.Shell.ObjectEditing.EditorDescriptors;
 using CymeVex.PlugIns.Episerver.Interfaces;
-using CymeVex.PlugIns.Episerver.Thumbnails;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -14,7 +13,6 @@ namespace CymeVex.PlugIns.Episerver.Property
     /// <summary>
     /// Custom editor descriptor
     /// </summary>
-    [EditorDescriptorRegistration(TargetType = typeof(XhtmlString), EditorDescriptorBehavior = EditorDescriptorBehavior.PlaceLast)]
     public class XhtmlStringEditorDescriptor : EditorDescriptor
     {
         /// <summary>

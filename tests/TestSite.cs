@@ -1,0 +1,71 @@
+using System.ComponentModel.DataAnnotations;
+using System.Security.Principal;
+using CymeVex.PlugIns.Episerver;
+using CymeVex.PlugIns.Episerver.Interfaces;
+using CymeVex.PlugIns.Episerver.Property;
+using EPiServer;
+using EPiServer.Core;
+using EPiServer.Framework.DataAnnotations;
+using EPiServer.Framework.Initialization;
+using EPiServer.ServiceLocation;
+using EPiServer.Web;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace CymeVex.PlugIns.Episerver.Tests;
+
+/// <summary>The site's part: media type, page type, a per-site config and the host's start.</summary>
+[MediaDescriptor(ExtensionString = "jpg,jpeg,png,gif")]
+public class TestImage : MediaData, ICymeVexMedia
+{
+    public string CymeVexUrl { get; set; }
+    public DateTime CymeVexModifiedDate { get; set; }
+    public string Description { get; set; }
+    public string Copyright { get; set; }
+    public IList<string> Keywords { get; set; }
+}
+
+public class TestPage
+{
+    [UIHint("image")] public Url ImageUrl { get; set; }
+    [UIHint("image")] public ContentReference Image { get; set; }
+    [CymevexConfiguration(ExportWidgetEnabled = WidgetStatus.Disabled, QueryParameters = "crop=false")]
+    public XhtmlString MainBody { get; set; }
+}
+
+public class OtherSiteSettings : CymeVexSettings
+{
+    public override string CymeVexTenantUrl => "http://127.0.0.1:8092";
+    public override int PreferredDownloadWidth => 400;
+}
+
+[ServiceConfiguration(typeof(ICymeVexConfig))]
+public class OtherSiteConfig : ICymeVexConfig
+{
+    public static readonly Guid OtherSiteId = new Guid("00000000-0000-0000-0000-0000000000b2");
+    public ICymeVexSettings Settings { get; } = new OtherSiteSettings();
+    public Guid SiteId => OtherSiteId;
+}
+
+public static class TestSite
+{
+    public static readonly SiteDefinition MainSite = new() { Id = new Guid("00000000-0000-0000-0000-0000000000a1"), SiteUrl = new Uri("http://127.0.0.1:8080/") };
+
+    static TestSite()
+    {
+        SiteDefinition.Current = MainSite;
+        Thread.CurrentPrincipal = new GenericPrincipal(new GenericIdentity("editor"), new string[0]);
+        new InitializationEngine(typeof(CymeVexSettings).Assembly, typeof(TestSite).Assembly).Initialize();
+        Repository.Save(new ContentFolder { Name = "CymeVex", ParentLink = ContentReference.EmptyReference });
+    }
+
+    public static IContentRepository Repository => ServiceLocator.Current.GetInstance<IContentRepository>();
+
+    /// <summary>Starts the host once, and puts each test on the main site as the signed-in editor.</summary>
+    public static void Start()
+    {
+        SiteDefinition.Current = MainSite;
+        Thread.CurrentPrincipal = new GenericPrincipal(new GenericIdentity("editor"), new string[0]);
+    }
+}
