@@ -1,14 +1,16 @@
 using System.ComponentModel.DataAnnotations;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.Security.Principal;
 using CymeVex.PlugIns.Episerver;
 using CymeVex.PlugIns.Episerver.Interfaces;
 using CymeVex.PlugIns.Episerver.Property;
 using EPiServer;
-using EPiServer.Core;
 using EPiServer.Framework.DataAnnotations;
 using EPiServer.Framework.Initialization;
 using EPiServer.ServiceLocation;
 using EPiServer.Web;
+using CymeVexServer;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -54,11 +56,35 @@ public static class TestSite
 
     static TestSite()
     {
+        // Outside a web host, Mono's System.Web swaps the process's configuration for an empty web
+        // one when its default encoder is first looked up; setting the encoder keeps App.config.
+        System.Web.Util.HttpEncoder.Current = new System.Web.Util.HttpEncoder();
         SiteDefinition.Current = MainSite;
         Thread.CurrentPrincipal = new GenericPrincipal(new GenericIdentity("editor"), new string[0]);
         new InitializationEngine(typeof(CymeVexSettings).Assembly, typeof(TestSite).Assembly).Initialize();
         Repository.Save(new ContentFolder { Name = "CymeVex", ParentLink = ContentReference.EmptyReference });
+        Directory.CreateDirectory(AssetFolder);
+        var settings = new CymeVexSettings();
+        new AssetServer(settings.CymeVexTenantUrl + "/", AssetFolder, new Dictionary<string, string>
+        {
+            [settings.ClientId] = settings.ClientSecret, [settings.ServerClientId] = settings.ServerClientSecret
+        }).Start();
     }
+
+    /// <summary>The folder that the asset server stand-in serves.</summary>
+    public static readonly string AssetFolder = Path.Combine(Path.GetTempPath(), "cymevex-test-assets-" + Guid.NewGuid().ToString("N"));
+
+    /// <summary>Puts an image of the given width in the served folder and gives its asset href.</summary>
+    public static string AddAsset(string name, int width)
+    {
+        using (var image = new Bitmap(width, width / 2))
+        {
+            image.Save(Path.Combine(AssetFolder, name), name.EndsWith(".png") ? ImageFormat.Png : ImageFormat.Jpeg);
+        }
+        return AssetServer.ArchivePath + name + ".info";
+    }
+
+    public static T Get<T>(ContentReference link) where T : IContent => Repository.Get<T>(link);
 
     public static IContentRepository Repository => ServiceLocator.Current.GetInstance<IContentRepository>();
 
