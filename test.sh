@@ -1,8 +1,11 @@
 #!/usr/bin/env bash
-# Builds the add-on, the stand-ins and the tests, then runs the tests under Mono.
+# Builds the add-on, the stand-ins and the tests, starts the example site with its asset server
+# stand-in (example/start.sh), runs the tests under Mono, then stops the site.
 set -euo pipefail
 cd "$(dirname "$0")"
 dotnet build tests -v q -nologo
+example/start.sh
+trap 'example/start.sh stop' EXIT
 runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe"
 results=tests/bin/Debug/net48/results.xml
 status=0

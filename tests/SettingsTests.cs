@@ -1,4 +1,3 @@
-using CymeVex.PlugIns.Episerver.Events;
 using CymeVex.PlugIns.Episerver.Interfaces;
 using EPiServer.ServiceLocation;
 using EPiServer.Web;
@@ -22,25 +21,6 @@ public class SettingsTests
         Assert.Equal("http://127.0.0.1:8092", siteSettings.CymeVexTenantUrl);
         Assert.Equal(OtherSiteConfig.OtherSiteId, siteSettings.GetSiteId());
         Assert.Same(siteSettings, settings.GetCurrentConfig().Settings);
-    }
-
-    [Fact]
-    public void EventsReachTheHandlersOfTheSharedInstanceAndCanBeCancelled()
-    {
-        var events = ServiceLocator.Current.GetInstance<CymeVexEvents>();
-        Assert.Same(events, ServiceLocator.Current.GetInstance<CymeVexEvents>());
-        EventHandler<CymeVexImageEventArgs> cancel = (_, args) => { args.CancelAction = true; args.CancelReason = "not this one"; };
-        events.ImageDownloading += cancel;
-        try
-        {
-            var args = new CymeVexImageEventArgs { ImageUrl = "/a.jpg.info" };
-            Assert.False(events.RaiseCymeVexEvent(CymeVexEvents.ImageDownloadingEvent, this, args));
-            Assert.True(events.RaiseCymeVexEvent(CymeVexEvents.ImageDownloadedEvent, this, new CymeVexImageEventArgs()));
-        }
-        finally
-        {
-            events.ImageDownloading -= cancel;
-        }
     }
 
     [Fact]

@@ -92,7 +92,7 @@ namespace EPiServer.Web.Routing
             var segments = new List<string>();
             for (var link = contentLink; _loader.TryGet(link, out IContent content); link = content.ParentLink)
             {
-                segments.Insert(0, (content as MediaData)?.RouteSegment ?? content.Name);
+                segments.Insert(0, (content as MediaData)?.RouteSegment ?? new UrlSegmentCreator().Create(content));
             }
             return "/" + string.Join("/", segments);
         }
