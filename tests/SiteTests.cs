@@ -17,7 +17,7 @@ public class SiteTests
     private static readonly string Site = ConfigurationManager.AppSettings["Example:SiteUrl"];
     private static readonly string Module = Site + "EPiServer/CymeVex.PlugIns.Episerver/Authentication/";
     private const string Archive = "/fotoweb/archives/5000-assets/";
-    private static readonly string Assets = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../example"));
+    private static readonly string ExampleFolder = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../example"));
     private readonly HttpClient _client = new(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false });
 
     public SiteTests() => TestSite.Start();
@@ -98,9 +98,9 @@ public class SiteTests
     [Fact]
     public async Task FetchImportsTheAssetAndReturnsItsImage()
     {
-        var blobs = Path.Combine(Assets, "App_Data", "blobs");
+        var blobs = Path.Combine(ExampleFolder, "App_Data", "blobs");
         var before = Directory.Exists(blobs) ? Directory.GetFiles(blobs, "*.jpg", SearchOption.AllDirectories) : new string[0];
-        File.SetLastWriteTimeUtc(Path.Combine(Assets, "assets", "harbour.jpg"), DateTime.UtcNow);
+        File.SetLastWriteTimeUtc(Path.Combine(ExampleFolder, "assets", "harbour.jpg"), DateTime.UtcNow);
 
         var jpg = await Text(Module + "Fetch?image=" + Archive + "harbour.jpg.info&hostcontent=5");
         var png = await Text(Module + "Fetch?image=" + Archive + "logo.png.info&hostcontent=5");

@@ -59,8 +59,6 @@ public static class TestSite
         // Outside a web host, Mono's System.Web swaps the process's configuration for an empty web
         // one when its default encoder is first looked up; setting the encoder keeps App.config.
         System.Web.Util.HttpEncoder.Current = new System.Web.Util.HttpEncoder();
-        SiteDefinition.Current = MainSite;
-        Thread.CurrentPrincipal = new GenericPrincipal(new GenericIdentity("editor"), new string[0]);
         new InitializationEngine(typeof(CymeVexSettings).Assembly, typeof(TestSite).Assembly).Initialize();
         Repository.Save(new ContentFolder { Name = "CymeVex", ParentLink = ContentReference.EmptyReference });
         Directory.CreateDirectory(AssetFolder);

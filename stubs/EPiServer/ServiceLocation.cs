@@ -108,12 +108,10 @@ namespace EPiServer.Framework.Initialization
     {
         public InitializationEngine(params Assembly[] assemblies)
         {
-            Assemblies = assemblies.Concat(new[] { typeof(InitializationEngine).Assembly }).Distinct().ToArray();
+            Types = assemblies.Concat(new[] { typeof(InitializationEngine).Assembly }).Distinct().SelectMany(a => a.GetTypes()).ToList();
         }
 
-        public IReadOnlyList<Assembly> Assemblies { get; }
-
-        public IEnumerable<Type> Types => Assemblies.SelectMany(a => a.GetTypes());
+        public IReadOnlyList<Type> Types { get; }
 
         public IContainer Initialize()
         {
@@ -126,6 +124,7 @@ namespace EPiServer.Framework.Initialization
                     if (configuration.Lifecycle == ServiceInstanceScope.Singleton) instance.SetLifecycleTo(Lifecycles.Singleton);
                 }
             }
+            registry.For<InitializationEngine>().Use(this);
             registry.For<Web.SiteDefinition>().Use("current site", () => Web.SiteDefinition.Current);
             registry.For<IContentLoader>().Use(c => c.GetInstance<IContentRepository>());
             var accessorTypes = Types.SelectMany(t => t.GetConstructors()).SelectMany(c => c.GetParameters())

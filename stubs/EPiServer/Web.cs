@@ -49,8 +49,10 @@ namespace EPiServer.Web
     /// <summary>Picks the media type whose MediaDescriptor lists the extension.</summary>
     public class ContentMediaResolver
     {
-        public Type GetFirstMatching(string extension) => AppDomain.CurrentDomain.GetAssemblies()
-            .SelectMany(a => { try { return a.GetTypes(); } catch { return Type.EmptyTypes; } })
+        private readonly InitializationEngine _engine;
+        public ContentMediaResolver(InitializationEngine engine) { _engine = engine; }
+
+        public Type GetFirstMatching(string extension) => _engine.Types
             .Where(t => typeof(MediaData).IsAssignableFrom(t) && !t.IsAbstract)
             .FirstOrDefault(t => t.GetCustomAttributes(typeof(MediaDescriptorAttribute), false).Cast<MediaDescriptorAttribute>()
                 .Any(d => d.ExtensionString.Split(',').Any(e => string.Equals("." + e.Trim(), extension, StringComparison.OrdinalIgnoreCase))));
