@@ -205,16 +205,14 @@ namespace CymeVex.PlugIns.Episerver
         /// <returns>the filename with new extension</returns>
         private string ChangeExtension(string filename, string extension)
         {
-            // The match is case-sensitive. For example, "a.JPG" with ".jpg" falls through to
-            // Replace. Replace swaps every occurrence of the old extension text, not only the
-            // trailing one.
+            // The match is case-sensitive. For example, "a.JPG" with ".jpg" becomes "a.jpg". Only
+            // the trailing extension is swapped, and a name without one gets it added.
             if (filename.EndsWith(extension))
             {
                 return filename;
             }
 
-            var fileInfo = new FileInfo(filename);
-            return filename.Replace(fileInfo.Extension, extension);
+            return Path.ChangeExtension(filename, extension);
         }
 
         /// <summary>
@@ -271,9 +269,9 @@ namespace CymeVex.PlugIns.Episerver
             var stream = new MemoryStream();
             try
             {
-                var httpClient = new HttpClient();
+                using var httpClient = new HttpClient();
 
-                var response = await httpClient.GetAsync(url);
+                using var response = await httpClient.GetAsync(url);
                 response.EnsureSuccessStatusCode();
                 var image = await response.Content.ReadAsStreamAsync();
 
@@ -287,13 +285,16 @@ namespace CymeVex.PlugIns.Episerver
                 {
                     try
                     {
-                        Image imageFromStream = Image.FromStream(image);
+                        using Image imageFromStream = Image.FromStream(image);
                         var imageCodecInfo = GetEncoder(imageFromStream.RawFormat);
-                        var parameters = GetEncoderParameters();
+                        using var parameters = GetEncoderParameters();
                         imageFromStream.Save(stream, imageCodecInfo, parameters);
                     }
                     catch
                     {
+                        // Both streams start over, so no partial output or partly read input is kept.
+                        stream.SetLength(0);
+                        image.Seek(0, SeekOrigin.Begin);
                         image.CopyTo(stream);
                     }
                 }

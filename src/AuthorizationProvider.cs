@@ -141,15 +141,15 @@ namespace CymeVex.PlugIns.Episerver
         private CymeVexResponse GetResponse(HttpWebRequest request, NameValueCollection query)
         {
             CymeVexResponse cymeVexResponse = null;
-            // The body must be written and the stream closed before GetResponse, or the POST is
-            // sent without its form data.
-            using (var writer = new StreamWriter(request.GetRequestStream()))
-            {
-                writer.Write(query.ToString());
-            }
-            Logger.Information($"Fetching Accesstoken - grant_type: {query["grant_type"]}, url: {request.RequestUri.AbsoluteUri}");
             try
             {
+                // The body must be written and the stream closed before GetResponse, or the POST is
+                // sent without its form data.
+                using (var writer = new StreamWriter(request.GetRequestStream()))
+                {
+                    writer.Write(query.ToString());
+                }
+                Logger.Information($"Fetching Accesstoken - grant_type: {query["grant_type"]}, url: {request.RequestUri.AbsoluteUri}");
                 var response = (HttpWebResponse)request.GetResponse();
                 using (var reader = new StreamReader(response.GetResponseStream()))
                 {
@@ -161,7 +161,8 @@ namespace CymeVex.PlugIns.Episerver
                         cymeVexResponse = new CymeVexResponse
                         {
                             AccessToken = result["access_token"],
-                            RefreshToken = result["refresh_token"],
+                            // The client-credentials grant gives no refresh token.
+                            RefreshToken = result.ContainsKey("refresh_token") ? (string)result["refresh_token"] : null,
                             ExpiresInSec = result["expires_in"],
                             TokenType = result["token_type"]
                         };

@@ -158,8 +158,9 @@ namespace CymeVex.PlugIns.Episerver
                 throw new Exception(requestUri + " throwed InternalServerError, check configuration");
             }
             
-            // Other non-success codes than 404, 401 and 500 are not checked here and reach the
-            // JSON parser.
+            // Other non-success codes than 404, 401 and 500 throw here instead of reaching the JSON
+            // parser.
+            response.EnsureSuccessStatusCode();
             return CymeVexItemMetadata.ParseFromJson(
                 JsonValue.Parse(await response.Content.ReadAsStringAsync()) as JsonObject,siteSpecificCymevexSettings.PreferredDownloadWidth, siteSpecificCymevexSettings.CymeVexTenantUrl);
         }

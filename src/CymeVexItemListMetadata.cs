@@ -39,6 +39,6 @@ public class CymeVexItemListMetadata
     {
         // Returns null when there is no "paging" object or no "next" link, which marks the last
         // page.
-        return MetadataAsJson["paging"]?["next"];
+        return MetadataAsJson.TryGetValue("paging", out var paging) && paging is JsonObject pagingObject && pagingObject.TryGetValue("next", out var next) ? next : null;
     }
 }

@@ -87,9 +87,9 @@ public class CymeVexSynchronizer : ICymeVexSynchronizer
     {
 
         // The extension is lower-cased to match the default AllowedTypes list, so "A.JPG" gives
-        // ".jpg". A file with no extension gives "", and Contains("") is always true.
+        // ".jpg". It must equal one entry of the list; a file with no extension gives "" and is skipped.
         string extension = new FileInfo(dataItem.Filename).Extension.ToLowerInvariant();
-        if (!_cymevexSettings.AllowedTypes.Contains(extension))
+        if (!_cymevexSettings.AllowedTypes.Split(',').Any(type => type.Trim() == extension))
         {
             Logger.Debug($"CymeVex integration: Skipping synchronization of item due to type not being valid image type. Valid types {_cymevexSettings.AllowedTypes}");
             return null;
@@ -254,14 +254,13 @@ public class CymeVexSynchronizer : ICymeVexSynchronizer
             //If value is not false, is open with download api and custom export and before so we can load the info file from fotoweb.
             if (CheckFileExtension(relativeUrl, downloadOriginal) && !useExportLink)
             {
-                // If there is no "renditions" key, this is null, and FindJsonObject will throw on
-                // it.
-                var renditions = itemMetadata.MetadataAsJson["renditions"] as IEnumerable<System.Json.JsonValue>;
+                // If there is no "renditions" key, this is null, and the ORIGINAL path below is used.
+                var renditions = itemMetadata.MetadataAsJson.ContainsKey("renditions") ? itemMetadata.MetadataAsJson["renditions"] as IEnumerable<System.Json.JsonValue> : null;
                 // The ORIGINAL rendition path is the fallback when no rendition is named "Original
                 // File".
                 var previewUrl = relativeUrl + "/__renditions/ORIGINAL";
                 // Find the rendition where "display_name" is equal to "Original File"
-                var jsonObject = FindJsonObject(renditions);
+                var jsonObject = renditions == null ? null : FindJsonObject(renditions);
 
                 // if result exist set previewurl to href
                 if (jsonObject != null)
@@ -314,9 +313,8 @@ public class CymeVexSynchronizer : ICymeVexSynchronizer
                 if (_contentLoader.TryGet<MediaData>(mapping.ContentLink, out var localAsset))
                 {
 
-                    // This blocks on the async resync with .Result. Failures are caught below, so
-                    // the existing link is still returned.
-                    var result = this.SynchronizeItem(localAsset).Result;
+                    // Failures of the resync are caught below, so the existing link is still returned.
+                    var result = await this.SynchronizeItem(localAsset);
                     if (!string.IsNullOrEmpty(result.Message))
                     {
                         Logger.Warning("FetchItemReference: " + result.Message);

@@ -29,8 +29,9 @@ namespace CymeVex.PlugIns.Episerver
 
             // Month has no leading zero ("3", not "03"), so existing folders must use the same
             // form to be found.
-            var year = DateTime.Now.Year.ToString();
-            var month = DateTime.Now.Month.ToString();
+            var now = DateTime.Now;
+            var year = now.Year.ToString();
+            var month = now.Month.ToString();
 
             // Only direct children are searched; a missing folder is created, so two parallel
             // imports can each create their own folder with the same name.

@@ -80,6 +80,17 @@ public class ImportTests
     }
 
     [Fact]
+    public async Task AnAssetNamedWithoutExtensionTakesTheExtensionOfItsDownload()
+    {
+        var item = await ServiceLocator.Current.GetInstance<ICymeVexHttpClient>().GetItem(TestSite.AddAsset("no-extension.jpg", 300), null);
+        var asset = new AssetInformation { Filename = "no-extension", Modified = item.Modified, DownloadUrl = item.PreviewUrl, Href = item.Url };
+
+        var link = await ServiceLocator.Current.GetInstance<IAssetSynchronizer>().SynchronizeAsset(asset, item, false);
+
+        Assert.Equal("no-extension.jpg", TestSite.Get<TestImage>(link).Name);
+    }
+
+    [Fact]
     public async Task ImageDownloadingHandlerCancelsTheImportWithItsReason()
     {
         var href = TestSite.AddAsset("fetch-cancelled.jpg", 100);

@@ -35,9 +35,9 @@ public class SiteTests
     /// <summary>Login, the asset server's authorize step and the callback, as a browser follows them.</summary>
     private async Task<HttpResponseMessage> SignIn(string user)
     {
-        var authorize = (await Get(Module + "Login", user)).Headers.Location;
-        var callback = (await Get(authorize.ToString(), null)).Headers.Location;
-        return await Get(callback.ToString(), user);
+        var login = await Get(Module + "Login", user);
+        var callback = (await Get(login.Headers.Location.ToString(), null)).Headers.Location;
+        return await Get(callback.ToString(), user, string.Join("; ", login.Headers.GetValues("Set-Cookie").Select(c => c.Split(';')[0])));
     }
 
     [Fact]
@@ -79,6 +79,9 @@ public class SiteTests
         Assert.Equal(HttpStatusCode.OK, page.StatusCode);
         Assert.Contains("signed in", await page.Content.ReadAsStringAsync());
         Assert.StartsWith("An error occured, wrong parameters", await Text(Module + "Callback"));
+        var otherLogin = (await Get(Module + "Login", "other-editor")).Headers.Location;
+        var otherCallback = (await Get(otherLogin.ToString(), null)).Headers.Location;
+        Assert.StartsWith("An error occured, wrong parameters", await Text(otherCallback.ToString(), "callback-editor"));
     }
 
     [Fact]

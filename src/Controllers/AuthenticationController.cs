@@ -26,12 +26,14 @@ public class AuthenticationController(AuthorizationProvider authenticationProvid
     private readonly IContentLoader _contentLoader = contentLoader;
 
     private readonly ILogger _logger = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
+    private const string StateCookieName = "cymevex-state";
 
     [Authorize]
     public ActionResult Login()
     {
         _logger.Information("Login: init");
         var redirectUri = _authenticationProvider.AuthorizeAgainstOauth();
+        HttpContext.Response.SetCookie(new HttpCookie(StateCookieName, HttpUtility.ParseQueryString(new Uri(redirectUri).Query)["state"]) { HttpOnly = true });
         _logger.Information("Login: redirect to " + redirectUri);
         return Redirect(redirectUri);
     }
@@ -41,7 +43,8 @@ public class AuthenticationController(AuthorizationProvider authenticationProvid
     {
         _logger.Information("Callback: init");
 
-        if (code == null)
+        // The state must be the one that this browser's Login created.
+        if (code == null || string.IsNullOrEmpty(state) || HttpContext.Request.Cookies[StateCookieName]?.Value != state)
         {
             _logger.Information("Callback: wrong parameters");
             return Content("An error occured, wrong parameters were sent. Try closing the browser window and try again.");
@@ -231,7 +234,7 @@ public class AuthenticationController(AuthorizationProvider authenticationProvid
     {
         var fileExtension = new FileInfo(image.Replace(".info", "")).Extension.ToLowerInvariant();
         returnMessage = null;
-        if (!_cymevexSettings.AllowedTypes.Contains(fileExtension))
+        if (!_cymevexSettings.AllowedTypes.Split(',').Any(type => type.Trim() == fileExtension))
         {
             var message = "File extension not valid '" + fileExtension + "', valid types are " + _cymevexSettings.AllowedTypes;
             _logger.Information(message + " file:" + image);

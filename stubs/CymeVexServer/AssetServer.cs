@@ -152,13 +152,16 @@ namespace CymeVexServer
                 return;
             }
             var accessToken = NewId();
-            var refreshToken = NewId();
             _accessTokens[accessToken] = DateTime.UtcNow.AddHours(1);
-            _refreshTokens[refreshToken] = client;
-            Json(response, new JsonObject
+            var token = new JsonObject { ["access_token"] = accessToken, ["expires_in"] = 3600, ["token_type"] = "bearer" };
+            // The client-credentials grant hands out no refresh token.
+            if (form["grant_type"] != "client_credentials")
             {
-                ["access_token"] = accessToken, ["refresh_token"] = refreshToken, ["expires_in"] = 3600, ["token_type"] = "bearer"
-            });
+                var refreshToken = NewId();
+                _refreshTokens[refreshToken] = client;
+                token["refresh_token"] = refreshToken;
+            }
+            Json(response, token);
         }
 
         private bool Authorized(HttpListenerRequest request)
@@ -171,8 +174,10 @@ namespace CymeVexServer
         {
             var files = Directory.GetFiles(_folder).Where(f => Path.GetExtension(f) != ".json").OrderBy(f => f, StringComparer.Ordinal).ToList();
             var data = new JsonArray(files.Skip(page * PageSize).Take(PageSize).Select(f => (JsonValue)Asset(request, f)));
-            var next = (page + 1) * PageSize < files.Count ? (JsonValue)(ArchivePath + "?p=" + (page + 1)) : null;
-            return new JsonObject { ["data"] = data, ["paging"] = new JsonObject { ["next"] = next } };
+            // The last page's paging object has no next link.
+            var paging = new JsonObject();
+            if ((page + 1) * PageSize < files.Count) paging["next"] = ArchivePath + "?p=" + (page + 1);
+            return new JsonObject { ["data"] = data, ["paging"] = paging };
         }
 
         private JsonObject Asset(HttpListenerRequest request, string file)
