@@ -33,7 +33,6 @@ namespace EPiServer.DataAbstraction
 
     public class IdentityMapping
     {
-        public Uri ExternalIdentifier { get; set; }
         public ContentReference ContentLink { get; set; }
     }
 
@@ -46,7 +45,7 @@ namespace EPiServer.DataAbstraction
         public IdentityMapping Get(Uri externalIdentifier) => _mappings.TryGetValue(externalIdentifier, out var mapping) ? mapping : null;
 
         public IdentityMapping MapContent(Uri externalIdentifier, IContent content) =>
-            _mappings[externalIdentifier] = new IdentityMapping { ExternalIdentifier = externalIdentifier, ContentLink = content.ContentLink };
+            _mappings[externalIdentifier] = new IdentityMapping { ContentLink = content.ContentLink };
     }
 }
 
