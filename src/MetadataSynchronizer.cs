@@ -49,32 +49,32 @@ namespace CymeVex.PlugIns.Episerver
                     continue;
                 }
 
-                var jsonValue1 = jsonValue[key]?["value"];
-                if (jsonValue1 == null)
+                var fieldValue = jsonValue[key]?["value"];
+                if (fieldValue == null)
                 {
                     continue;
                 }
 
                 // Only primitive and array values are copied; objects and other JSON kinds are
                 // ignored.
-                switch (jsonValue1)
+                switch (fieldValue)
                 {
                     case JsonPrimitive _:
                         SyncPrimitiveValue(image, jsonValue, key, metadataConfig);
                         continue;
-                    case JsonArray jsonArray1:
-                        SyncArrayValue(image, jsonArray1, key, metadataConfig);
+                    case JsonArray jsonArray:
+                        SyncArrayValue(image, jsonArray, key, metadataConfig);
                         break;
                 }
             }
         }
 
-        private static void SyncArrayValue(MediaData image, JsonArray jsonArray1, string key,
+        private static void SyncArrayValue(MediaData image, JsonArray jsonArray, string key,
             NameValueCollection metadataConfig)
         {
             // Each element is written as its JSON text with the surrounding quotes trimmed. For
             // example, "\"red\"" becomes "red".
-            var dataElements = jsonArray1.Select(x => x.ToString().Trim('"')).ToList();
+            var dataElements = jsonArray.Select(x => x.ToString().Trim('"')).ToList();
             var property = image.Property[metadataConfig[key]];
             if (property == null)
             {

@@ -16,10 +16,10 @@ using CymeVex.PlugIns.Episerver.Tinymce;
 
 namespace CymeVex.PlugIns.Episerver.Controllers;
 
-public class AuthenticationController(AuthorizationProvider authenticationProvider, ICymeVexSynchronizer cymevexclient, ICymeVexTinyMceTemplateResolver cymevexTinyMceTemplateResolver, IFolderResolver folderResolver, ICymeVexSettings cymevexSettings, IContentLoader contentLoader) : Controller
+public class AuthenticationController(AuthorizationProvider authenticationProvider, ICymeVexSynchronizer cymevexSynchronizer, ICymeVexTinyMceTemplateResolver cymevexTinyMceTemplateResolver, IFolderResolver folderResolver, ICymeVexSettings cymevexSettings, IContentLoader contentLoader) : Controller
 {
     private readonly AuthorizationProvider _authenticationProvider = authenticationProvider;
-    private readonly ICymeVexSynchronizer _cymevexclient = cymevexclient;
+    private readonly ICymeVexSynchronizer _cymevexSynchronizer = cymevexSynchronizer;
     private readonly ICymeVexTinyMceTemplateResolver _cymevexTinyMceTemplateResolver = cymevexTinyMceTemplateResolver;
     private readonly IFolderResolver _folderResolver = folderResolver;
     private readonly ICymeVexSettings _cymevexSettings = cymevexSettings.GetCurrentInstance();
@@ -77,11 +77,11 @@ public class AuthenticationController(AuthorizationProvider authenticationProvid
         _logger.Information("Refreshing token: init");
         if (EPiServer.Personalization.EPiServerProfile.Current.TryGetProfileValue("CymeVexData", out var storedtoken) && !string.IsNullOrEmpty(storedtoken as string))
         {
-            var refreshtoken2 = GetTokenFromQuery(storedtoken as string);
-            if (!string.IsNullOrEmpty(refreshtoken2))
+            var storedRefreshToken = GetTokenFromQuery(storedtoken as string);
+            if (!string.IsNullOrEmpty(storedRefreshToken))
             {
                 _logger.Information("Refreshing token: found refreshtoken on profile");
-                var response = _authenticationProvider.RefreshToken(refreshtoken2);
+                var response = _authenticationProvider.RefreshToken(storedRefreshToken);
                 if (response != null)
                 {
                     CreateCookies(response);
@@ -157,7 +157,7 @@ public class AuthenticationController(AuthorizationProvider authenticationProvid
         {
             CheckConfiguration(exporturl);
 
-            var contentRef = Task.Run(() => _cymevexclient.FetchItemReference(image, exporturl, downloadOriginal)).GetAwaiter().GetResult();
+            var contentRef = Task.Run(() => _cymevexSynchronizer.FetchItemReference(image, exporturl, downloadOriginal)).GetAwaiter().GetResult();
 
             if (contentRef == null)
             {
@@ -184,10 +184,10 @@ public class AuthenticationController(AuthorizationProvider authenticationProvid
         if (export)
         {
             _logger.Information("Inserting exporturl: " + exporturl);
-            var drf = _cymevexTinyMceTemplateResolver.GetHtml(exporturl, hostcontent);
+            var exportHtml = _cymevexTinyMceTemplateResolver.GetHtml(exporturl, hostcontent);
 
-            _logger.Information("Fetch: CymevexTinyMceTemplateResolver return html : " + drf);
-            return Content(drf);
+            _logger.Information("Fetch: CymevexTinyMceTemplateResolver return html : " + exportHtml);
+            return Content(exportHtml);
         }
 
         if (!IsExtensionValid(image, out var returnMessage))
@@ -199,7 +199,7 @@ public class AuthenticationController(AuthorizationProvider authenticationProvid
         {
             CheckConfiguration(exporturl);
 
-            var contentRef = Task.Run(() => _cymevexclient.FetchItemReference(image, exporturl, downloadOriginal)).GetAwaiter().GetResult();
+            var contentRef = Task.Run(() => _cymevexSynchronizer.FetchItemReference(image, exporturl, downloadOriginal)).GetAwaiter().GetResult();
             _logger.Information($"FetchCF: return id: {contentRef.ID}, hostcontent: {hostcontent}");
 
             var html = _cymevexTinyMceTemplateResolver.GetHtml(contentRef, hostcontent);

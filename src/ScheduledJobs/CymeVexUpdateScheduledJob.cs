@@ -53,13 +53,13 @@ namespace CymeVex.PlugIns.Episerver.ScheduledJobs
         protected string _message = "";
 
         public CymeVexUpdateScheduledJob(IContentLoader contentLoader, IContentTypeRepository contentTypeRepository,
-            ICymeVexSettingsManager cymevexSettingsManager, ICymeVexSynchronizer cymevexSynchronizeManager)
+            ICymeVexSettingsManager cymevexSettingsManager, ICymeVexSynchronizer cymevexSynchronizer)
         {
             IsStoppable = true;
             _contentLoader = contentLoader;
             _contentTypeRepository = contentTypeRepository;
             _cymevexSettingsManager = cymevexSettingsManager;
-            _cymevexSynchronizer = cymevexSynchronizeManager;
+            _cymevexSynchronizer = cymevexSynchronizer;
         }
 
         public override void Stop()
@@ -78,10 +78,10 @@ namespace CymeVex.PlugIns.Episerver.ScheduledJobs
             {
                 foreach (var cymeVexConfig in _cymevexSettingsManager.CymeVexConfigs)
                 {
-                    var _cymevexSettings = cymeVexConfig.FirstOrDefault()?.Settings;
-                    if (_cymevexSettings != null)
+                    var cymevexSettings = cymeVexConfig.FirstOrDefault()?.Settings;
+                    if (cymevexSettings != null)
                     {
-                        RunFromSettings(_cymevexSettings);
+                        RunFromSettings(cymevexSettings);
                     }
                 }
             }
@@ -96,14 +96,14 @@ namespace CymeVex.PlugIns.Episerver.ScheduledJobs
             return "Job Complete. Found a total of " + _checkedItemsCount + " assets from CymeVex, updated " + _changedItemsCount + " of these with " + _failedItemsCount + " failed assets. " + _message;
         }
 
-        private void RunFromSettings(ICymeVexSettings _cymevexSettings)
+        private void RunFromSettings(ICymeVexSettings cymevexSettings)
         {
             // A validation failure throws and ends the whole job, including any configs not yet
             // processed.
-            ValidateJobSettings(_cymevexSettings);
+            ValidateJobSettings(cymevexSettings);
 
             // All levels below the root folder are included, not only its direct children.
-            var descendants = _contentLoader.GetDescendents(_cymevexSettings.RootFolderId);
+            var descendants = _contentLoader.GetDescendents(cymevexSettings.RootFolderId);
             if (!descendants.Any())
             {
                 _message += "No files from cymevex found";
@@ -143,20 +143,20 @@ namespace CymeVex.PlugIns.Episerver.ScheduledJobs
 
         }
 
-        private void ValidateJobSettings(ICymeVexSettings _cymevexSettings)
+        private void ValidateJobSettings(ICymeVexSettings cymevexSettings)
         {
             // The checks run in order, and the first missing value throws.
-            if (string.IsNullOrEmpty(_cymevexSettings.ServerClientId) || string.IsNullOrEmpty(_cymevexSettings.ServerClientSecret))
+            if (string.IsNullOrEmpty(cymevexSettings.ServerClientId) || string.IsNullOrEmpty(cymevexSettings.ServerClientSecret))
             {
                 throw new ArgumentException("Seems like you didn't complete the CymeVex configuration. Missing either ServerClientId, ServerClientSecret or both of them. Please check ICymeVexSettings implementation or Web.config Appsettings.");
             }
 
-            if (ContentReference.IsNullOrEmpty(_cymevexSettings.RootFolderId))
+            if (ContentReference.IsNullOrEmpty(cymevexSettings.RootFolderId))
             {
                 throw new ArgumentException("RootFolderId is not set. Please give it a value in AppSettings.");
             }
 
-            if (string.IsNullOrWhiteSpace(_cymevexSettings.CymeVexTenantUrl))
+            if (string.IsNullOrWhiteSpace(cymevexSettings.CymeVexTenantUrl))
             {
                 throw new ArgumentException("TenantUrl is not set. Please give it a value in AppSettings.");
             }
