@@ -314,10 +314,8 @@ namespace CymeVex.PlugIns.Episerver
         /// </summary>
         private static EncoderParameters GetEncoderParameters()
         {
-            var encoder = Encoder.Quality;
             var encoderParameters = new EncoderParameters(1);
-            var encoderParameter = new EncoderParameter(encoder, 100L);
-            encoderParameters.Param[0] = encoderParameter;
+            encoderParameters.Param[0] = new EncoderParameter(Encoder.Quality, 100L);
             return encoderParameters;
         }
 

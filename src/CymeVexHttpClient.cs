@@ -109,7 +109,7 @@ namespace CymeVex.PlugIns.Episerver
             
             var result = JsonValue.Parse(await response.Content.ReadAsStringAsync()) as JsonObject;
 
-            return (string) result["href"];
+            return result["href"];
         }
 
         /// <summary>

@@ -28,9 +28,7 @@ namespace CymeVex.PlugIns.Episerver.Interfaces
 
         public static ICymeVexConfig GetCurrentConfig(this ICymeVexSettings cymeVexSettings)
         {
-            var config = settingsManager.GetConfigBySite(SiteDefinition.Current.Id);
-
-            return config;
+            return settingsManager.GetConfigBySite(SiteDefinition.Current.Id);
         }
 
         /// <summary>

@@ -32,8 +32,7 @@ namespace CymeVex.PlugIns.Episerver.Tinymce
         public void Initialize(InitializationEngine context)
         {
             this._version = Assembly.Load("CymeVex.PlugIns.Episerver").GetName().Version.ToString(4);
-            var toResource = Paths.ToResource("CymeVex.PlugIns.Episerver", "");
-            this._cymevexTinyMcePluginPath = toResource + this._version + "/ClientResources/plugin/";
+            this._cymevexTinyMcePluginPath = Paths.ToResource("CymeVex.PlugIns.Episerver", "") + this._version + "/ClientResources/plugin/";
             this._cymevexTinyMcePluginFilePath = this._cymevexTinyMcePluginPath + "cymevex-tinymce.js";
         }
 
@@ -43,14 +42,14 @@ namespace CymeVex.PlugIns.Episerver.Tinymce
 
         public void ConfigureContainer(ServiceConfigurationContext context)
         {
-            context.Services.Configure<TinyMceConfiguration>((Action<TinyMceConfiguration>)(config =>
+            context.Services.Configure<TinyMceConfiguration>(config =>
             {
                 // The lambda reads the plugin path and version when it runs, not when it is
                 // registered. These are global defaults from AppSettings.
                 // CymevexXhtmlStringEditorDescriptor overwrites the tenant URLs, export flag and
                 // the "notset" cookie name with per-site values for each editor.
                 config.Default().AddExternalPlugin("cymevex", _cymevexTinyMcePluginFilePath).AddSetting("cymevexBaseUrl", ConfigurationManager.AppSettings["CymeVex:TenantUrl"] + @"/fotoweb/widgets/selection").AddSetting("cymevexPublishUrl", ConfigurationManager.AppSettings["CymeVex:TenantUrl"] + @"/fotoweb/widgets/publish").AddSetting("version", _version).AddSetting("useIframeProxy", true).AddSetting("cymevexextraquerystring", "").AddSetting("cymevexenableexport", true).AddSetting("debugLog", false).AddSetting("cymevexcookiename", "notset").AddSetting("cymevextenanturl", ConfigurationManager.AppSettings["CymeVex:TenantUrl"]).AddSetting("cymevexmodulepage", Paths.ToResource("CymeVex.PlugIns.Episerver", "")).Width(630).Toolbar(_tinyToolbar);
-            }));
+            });
         }
     }
 }
