@@ -30,8 +30,8 @@ public class CymeVexSettings : ICymeVexSettings
     }
 
     /// <summary>
-    /// This is a plain comma-separated string, and callers test it with a substring Contains. Order
-    /// and spacing do not matter, but any extension that is a substring of the list passes.
+    /// This is a plain comma-separated string, and callers match an extension against its entries.
+    /// Order and spacing do not matter.
     /// </summary>
     public virtual string AllowedTypes => ConfigurationManager.AppSettings["CymeVex:AllowedTypes"] ?? ".jpg,.jpeg,.jpe,.gif,.bmp,.png";
 
