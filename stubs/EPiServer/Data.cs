@@ -72,7 +72,7 @@ namespace EPiServer.Framework.Blobs
     [ServiceConfiguration(typeof(IBlobFactory), Lifecycle = ServiceInstanceScope.Singleton)]
     public class BlobFactory : IBlobFactory
     {
-        public static string BlobFolder { get; set; } = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App_Data", "blobs");
+        public static string BlobFolder { get; } = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App_Data", "blobs");
 
         public Blob CreateBlob(Uri container, string extension) => new Blob(new Uri(container, Guid.NewGuid().ToString("N") + extension));
     }

@@ -179,9 +179,8 @@ namespace EPiServer.Scheduler
     public abstract class ScheduledJobBase
     {
         public bool IsStoppable { get; set; }
-        public event EventHandler<string> StatusChanged;
         public abstract string Execute();
         public virtual void Stop() { }
-        protected void OnStatusChanged(string statusMessage) => StatusChanged?.Invoke(this, statusMessage);
+        protected void OnStatusChanged(string statusMessage) { }
     }
 }

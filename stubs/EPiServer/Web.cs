@@ -162,7 +162,7 @@ namespace EPiServer.Logging
     public static class LogManager
     {
         private static readonly object Lock = new object();
-        public static string LogFile { get; set; } = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App_Data", "episerver.log");
+        public static string LogFile { get; } = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App_Data", "episerver.log");
 
         public static ILogger GetLogger() => new FileLogger("");
         public static ILogger GetLogger(Type type) => new FileLogger(type.FullName);
